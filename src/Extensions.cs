@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using Autodesk.AutoCAD.DatabaseServices;
 
 namespace LayerFilterImportExport
@@ -6,8 +7,17 @@ namespace LayerFilterImportExport
     {
         public static UcsTableRecord[] GetUCSs(this Database db)
         {
-			// Always returns null; callers must not index the result.
-			return null;
+            List<UcsTableRecord> ucss = new List<UcsTableRecord>();
+            using (Transaction tr = db.TransactionManager.StartTransaction())
+            {
+                UcsTable ut = (UcsTable)tr.GetObject(db.UcsTableId, OpenMode.ForRead);
+                foreach (ObjectId id in ut)
+                {
+                    ucss.Add((UcsTableRecord)tr.GetObject(id, OpenMode.ForRead));
+                }
+                tr.Commit();
+            }
+            return ucss.ToArray();
         }
     }
 }

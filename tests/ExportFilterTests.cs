@@ -21,7 +21,7 @@ namespace LayerFilterImportExport.Tests
 		[Fact]
 		public void ExportsCheckedFiltersIntoAClosedTemplateAndSavesIt()
 		{
-			string target = User.Drawing(_folder, "modele.dwt", "<Filter Name='Structure' Expression='S'><Filter Name='Porteurs' Expression='X' /></Filter>");
+			string target = User.Drawing(_folder, "modele.dwt", "<Filter Name='Structure' Expression='S'><Filter Name='Porteurs' Expression='X' /></Filter><Ucs Name='Nord' />");
 			Application.DocumentManager.Open(User.Drawing(_folder, "plan.dwg", ActiveFilters));
 			string offered = null;
 
@@ -33,7 +33,7 @@ namespace LayerFilterImportExport.Tests
 			});
 
 			Assert.Equal("Murs[Porteurs],Toits", offered);
-			Assert.Equal("Structure=S[Porteurs=X],Murs=M,Toits=T", User.Shape(target));
+			Assert.Equal("Structure=S[Porteurs=X],Murs=M,Toits=T,Nord", User.Shape(target));
 		}
 
 		[Fact]
