@@ -1,4 +1,5 @@
 using System.IO;
+using Autodesk.AutoCAD.DatabaseServices;
 using Microsoft.Win32;
 using Xunit;
 using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
@@ -20,7 +21,7 @@ namespace LayerFilterImportExport.Tests
 			// Only the open document still holds Toits.
 			File.WriteAllText(neighbour, "<Drawing />");
 			string plan = User.Drawing(_folder, "plan.dwg", "<Filter Name='Murs' Expression='M' />");
-			Autodesk.AutoCAD.DatabaseServices.Database db = Application.DocumentManager.Open(plan).Database;
+			Database db = Application.DocumentManager.Open(plan).Database;
 			string offered = null, types = null;
 
 			User.Run(new ImportFilter().ImpFilter, form =>
@@ -57,7 +58,7 @@ namespace LayerFilterImportExport.Tests
 				exportTypes = User.Browse(form, fltr);
 				User.Click(form, "Exporter");
 			});
-			Autodesk.AutoCAD.DatabaseServices.Database db = Application.DocumentManager.Open(User.Drawing(_folder, "vide.dwg", "<Filter Name='Toits' Expression='Y' />")).Database;
+			Database db = Application.DocumentManager.Open(User.Drawing(_folder, "vide.dwg", "<Filter Name='Toits' Expression='Y' />")).Database;
 			User.Run(new ImportFilter().ImpFilter, form =>
 			{
 				importTypes = User.Browse(form, fltr);
