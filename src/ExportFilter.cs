@@ -337,10 +337,6 @@ namespace LayerFilterImportExport
 		/// </summary>
 		private void WriteXmlFile()
 		{
-			Document doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
-
-			Database db = doc.Database;
-
 			try
 			{
 				using (XmlTextWriter writer = new XmlTextWriter (_fileName,Encoding.UTF8))
