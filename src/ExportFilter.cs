@@ -471,11 +471,11 @@ namespace LayerFilterImportExport
 
 		private void GetFilterNames(LayerFilter layerFilter, List<string> names)
 		{
-			LayerFilterCollection loflayFiltrs = layerFilter.NestedFilters;
-			foreach (LayerFilter lyrs in loflayFiltrs)
+			LayerFilterCollection lfc = layerFilter.NestedFilters;
+			foreach (LayerFilter fltr in lfc)
 			{
-				names.Add(lyrs.Name);
-				GetFilterNames(lyrs, names);
+				names.Add(fltr.Name);
+				GetFilterNames(fltr, names);
 			}
 		}
 		/// <summary>

@@ -218,9 +218,9 @@ namespace LayerFilterImportExport
 
 				LayerFilterCollection lfc = this._curDb.LayerFilters.Root.NestedFilters;
 				_names = new List<string>();
-				foreach (LayerFilter lyrs in lfc)
+				foreach (LayerFilter fltr in lfc)
 				{
-					_names.Add(lyrs.Name);
+					_names.Add(fltr.Name);
 				}
 
 				// For example, "C:\p\a.Fltr" gives "FLTR". Both the reader choice and the
