@@ -261,8 +261,7 @@ namespace LayerFilterImportExport
 			}
 
 			string key = this.trvFilters.SelectedNode.Text;
-			string msg = "Expression du filtre :\n\n";
-			Application.ShowAlertDialog(msg + _layerFilters[key]);
+			Application.ShowAlertDialog("Expression du filtre :\n\n" + _layerFilters[key]);
 		}
 
 		private void btnOk_Click(object sender, EventArgs e)
